@@ -358,7 +358,7 @@ internal unsafe partial class Module {
 	}
 
 	public static int Occ_StartDownload(int mode) {
-		downloadMode = mode;
+		occMode = mode;
 		// Nonpositive status means the worker is idle or finished with an error, so a new job
 		// starts only then; otherwise the call is ignored and still returns 0. Counters are reset
 		// first so progress starts at zero.
@@ -668,9 +668,8 @@ internal unsafe partial class Module {
 	}
 
 	public static sbyte BCDtoBIN(sbyte bcd) {
-		// Packed BCD to binary: 0x25 gives 2 * 10 + 5 = 25. Input must be valid BCD; a high digit
-		// of 8 or more makes the sbyte negative and gives a wrong result.
-		return (sbyte)((bcd & 15) + (bcd >> 4) * 10);
+		// Packed BCD to binary: 0x25 gives 2 * 10 + 5 = 25, 0x99 gives 99. Input must be valid BCD.
+		return (sbyte)((bcd & 15) + ((byte)bcd >> 4) * 10);
 	}
 
 	public static sbyte BINtoBCD(sbyte dec) {
