@@ -17,7 +17,7 @@ internal unsafe partial class Module {
 	public static void* comHandle;
 	public static int occMode, connectMode, useComPort, debugMode, bpMode, ussInitialized, ussUseCom;
 	public static volatile int threadCommand, threadStatus, threadError, abortFlag, downloadSize, downloadCount, progressPercent;
-	public static int po, pn, pm;
+	public static int threadCount, threadDeviceType, threadResult;
 	static sbyte* ussDeviceName = (sbyte*)@new(17u);
 
 	// The globals of the loaded library.
@@ -52,18 +52,18 @@ internal unsafe partial class Module {
 
 	/// <summary>
 	/// Runs job on a background thread as command (1 data, 2 clear, 3 week, 4 month, 5 info
-	/// download, 6 info upload); once it returns, its result pm becomes the error status.
+	/// download, 6 info upload); once it returns, its threadResult becomes the error status.
 	/// </summary>
 	public static void ThreadCtrl_Start(int command, int deviceType, ThreadStart job) {
 		threadCommand = command;
 		threadError = 0;
 		threadStatus = 1;
 		abortFlag = 0;
-		pn = deviceType;
-		po = 1;
+		threadDeviceType = deviceType;
+		threadCount = 1;
 		new Thread(() => {
 			job();
-			threadError = pm;
+			threadError = threadResult;
 			threadStatus = 0;
 		}) { IsBackground = true }.Start();
 	}

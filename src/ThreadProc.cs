@@ -3,128 +3,128 @@ public class ThreadProc
 public static void ThreadEnd()
 {
 // Clamps at zero so a negative or zero count never goes below zero.
-if (Module.po > 0)
+if (Module.threadCount > 0)
 {
-Module.po = Module.po - 1;
+Module.threadCount = Module.threadCount - 1;
 }
 else
 {
-Module.po = 0;
+Module.threadCount = 0;
 }
 }
 public static void ThreadDownLoad1()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = Module.UssDataDownLoad(0);
+Module.threadResult = Module.UssDataDownLoad(0);
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = Module.UmsDataDownLoad(0);
+Module.threadResult = Module.UmsDataDownLoad(0);
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = Module.com_DataDownLoad();
+Module.threadResult = Module.com_DataDownLoad();
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 public static void ThreadDownLoad2()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = Module.UssDataClear();
+Module.threadResult = Module.UssDataClear();
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = Module.UmsDataClear();
+Module.threadResult = Module.UmsDataClear();
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 public static void ThreadDownLoad3()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = Module.UssDataDownLoad(1);
+Module.threadResult = Module.UssDataDownLoad(1);
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = Module.UmsDataDownLoad(1);
+Module.threadResult = Module.UmsDataDownLoad(1);
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
 // Setting -1 here makes ThreadEnd reset the count to 0 rather than decrement it.
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 public static void ThreadDownLoad4()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = Module.UmsDataDownLoad(2);
+Module.threadResult = Module.UmsDataDownLoad(2);
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 public static void ThreadDownLoad5()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = Module.ComInfoDownLoad();
+Module.threadResult = Module.ComInfoDownLoad();
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 public static void ThreadDownLoad6()
 {
-if (Module.pn == 0)
+if (Module.threadDeviceType == 0)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-else if (Module.pn == 1)
+else if (Module.threadDeviceType == 1)
 {
-Module.pm = -1;
+Module.threadResult = -1;
 }
-else if (Module.pn == 2)
+else if (Module.threadDeviceType == 2)
 {
-Module.pm = Module.com_InfoUpLoad();
+Module.threadResult = Module.com_InfoUpLoad();
 }
-if (Module.pm != 0)
+if (Module.threadResult != 0)
 {
-Module.po = -1;
+Module.threadCount = -1;
 }
 ThreadEnd(); }
 }
