@@ -69,27 +69,27 @@ internal unsafe partial class Module {
 	}
 
 	public static void ThreadCtrl_StartDownload(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(1, deviceType, ThreadProc.ThreadDownLoad1);
+		ThreadCtrl_Start(1, deviceType, ThreadProc.ThreadDataDownLoad);
 	}
 
 	public static void ThreadCtrl_StartDataClear(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(2, deviceType, ThreadProc.ThreadDownLoad2);
+		ThreadCtrl_Start(2, deviceType, ThreadProc.ThreadDataClear);
 	}
 
 	public static void ThreadCtrl_StartWeekDownload(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(3, deviceType, ThreadProc.ThreadDownLoad3);
+		ThreadCtrl_Start(3, deviceType, ThreadProc.ThreadWeekDownLoad);
 	}
 
 	public static void ThreadCtrl_StartMonthDownload(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(4, deviceType, ThreadProc.ThreadDownLoad4);
+		ThreadCtrl_Start(4, deviceType, ThreadProc.ThreadMonthDownLoad);
 	}
 
 	public static void ThreadCtrl_StartInfoDownload(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(5, deviceType, ThreadProc.ThreadDownLoad5);
+		ThreadCtrl_Start(5, deviceType, ThreadProc.ThreadInfoDownLoad);
 	}
 
 	public static void ThreadCtrl_StartInfoUpload(ThreadCtrl* ctrl, int deviceType) {
-		ThreadCtrl_Start(6, deviceType, ThreadProc.ThreadDownLoad6);
+		ThreadCtrl_Start(6, deviceType, ThreadProc.ThreadInfoUpLoad);
 	}
 
 	// Error codes of the device jobs: 7 write failed, 8 no answer in time, 9 wrong check byte,

@@ -12,7 +12,7 @@ else
 Module.threadCount = 0;
 }
 }
-public static void ThreadDownLoad1()
+public static void ThreadDataDownLoad()
 {
 if (Module.threadDeviceType == 0)
 {
@@ -31,7 +31,7 @@ if (Module.threadResult != 0)
 Module.threadCount = -1;
 }
 ThreadEnd(); }
-public static void ThreadDownLoad2()
+public static void ThreadDataClear()
 {
 if (Module.threadDeviceType == 0)
 {
@@ -50,7 +50,7 @@ if (Module.threadResult != 0)
 Module.threadCount = -1;
 }
 ThreadEnd(); }
-public static void ThreadDownLoad3()
+public static void ThreadWeekDownLoad()
 {
 if (Module.threadDeviceType == 0)
 {
@@ -70,7 +70,7 @@ if (Module.threadResult != 0)
 Module.threadCount = -1;
 }
 ThreadEnd(); }
-public static void ThreadDownLoad4()
+public static void ThreadMonthDownLoad()
 {
 if (Module.threadDeviceType == 0)
 {
@@ -89,7 +89,7 @@ if (Module.threadResult != 0)
 Module.threadCount = -1;
 }
 ThreadEnd(); }
-public static void ThreadDownLoad5()
+public static void ThreadInfoDownLoad()
 {
 if (Module.threadDeviceType == 0)
 {
@@ -108,7 +108,7 @@ if (Module.threadResult != 0)
 Module.threadCount = -1;
 }
 ThreadEnd(); }
-public static void ThreadDownLoad6()
+public static void ThreadInfoUpLoad()
 {
 if (Module.threadDeviceType == 0)
 {
