@@ -44,7 +44,7 @@ internal unsafe partial class Module {
 	public static void ParamMap_Destruct(std.ParamMap* map) {
 		std.ParamTreeVal._Node* head = *(std.ParamTreeVal._Node**)map;
 		ParamTree_Erase((std.ParamTree*)map, *(std.ParamTreeVal._Node**)((byte*)head + 4));
-		delete((void*)head);
+		delete(head);
 	}
 
 	public static void ParamTreeNode_Destruct(std.ParamTreeVal._Node* node) {
@@ -172,7 +172,7 @@ internal unsafe partial class Module {
 			SetupDiGetDeviceInterfaceDetailA(devices, &iface, detail, size, null, null);
 			// Read and write, shared, existing, overlapped.
 			void* handle = CreateFileA(detail->DevicePath, 0xC0000000u, 3u, null, 3u, 0x40000000u, null);
-			delete((void*)detail);
+			delete(detail);
 			attributes.Size = (uint)sizeof(_HIDD_ATTRIBUTES);
 			if (handle == (void*)(-1)) {
 				continue;

@@ -232,18 +232,15 @@ internal unsafe partial class Module {
 	}
 
 	public static int DataAnalyzeEnd() {
-		// The pointer is kept before destruction so the storage can be freed after the contents
-		// are torn down, and the globals are nulled so a second call does nothing.
+		// The globals are nulled so a second call does nothing.
 		if (abp != null) {
-			ana_dat_param* param = abp;
 			AnaDatParam_Destruct(abp);
-			delete((void*)param);
+			delete(abp);
 			abp = null;
 		}
 		if (prmDat != null) {
-			std.ParamMap* map = prmDat;
 			ParamMap_Destruct(prmDat);
-			delete((void*)map);
+			delete(prmDat);
 			prmDat = null;
 		}
 		return 0;
@@ -280,7 +277,7 @@ internal unsafe partial class Module {
 			ParamTree_Erase(tree, *(std.ParamTreeVal._Node**)((byte*)next + 8));
 			next = *(std.ParamTreeVal._Node**)next;
 			ParamTreeNode_Destruct(_Rootnode);
-			delete((void*)_Rootnode);
+			delete(_Rootnode);
 			_Rootnode = next;
 		}
 	}
@@ -338,8 +335,7 @@ internal unsafe partial class Module {
 	}
 
 	public static int Occ_GetConnectDeviceID(sbyte* modelname, int md) {
-		sbyte* deviceName = UssGetDeviceName(md);
-		lstrcpyA(modelname, deviceName);
+		lstrcpyA(modelname, UssGetDeviceName(md));
 		return 0;
 	}
 
@@ -551,7 +547,7 @@ internal unsafe partial class Module {
 		// Progress is cnt / downloadSize as a percent, clamped to 0..100; e.g. 30 of 120 gives 25.
 		// When downloadSize is 0 the float division gives infinity or NaN, so it must be set
 		// before counts are reported.
-		int percent = (int)(double)((float)cnt / (float)downloadSize * 100f);
+		int percent = (int)((float)cnt / downloadSize * 100f);
 		if (percent < 0) {
 			percent = 0;
 		} else if (percent > 100) {
